@@ -2495,14 +2495,14 @@ using RFID.ReaderComm;
         }
 
         /// <summary>
-        /// The base is the same 14-byte record as a read, plus 2 bytes per data word. Direct and
-        /// BlockWrite add a trailing flags byte, where bit 0 is 0 for Direct and 1 for BlockWrite.
+        /// The base is the same 14-byte record as a read, plus 2 bytes per data word. MultiWrite and
+        /// BlockWrite add a trailing flags byte, where bit 0 is 0 for MultiWrite and 1 for BlockWrite.
         /// </summary>
         public RFIDStatus WriteTagData( UInt32 accessPassword, byte memoryBankId, UInt16 offsetFromStartOfMemoryBankInBits, UInt16 lengthOfFilterInBits, byte[] dataBits, byte dataBank, UInt16 dataAddress, UInt16 dataLength, UInt16[] data, RFIDWriteMethod writeMethod, byte retryCount, bool doInitialSetup, bool doPreselects, out byte errorCode ) {
             int writeRecordLength = 14 + (lengthOfFilterInBits + 7)/8 + dataLength*2;
 
             // if not RFIDWriteMethod::Default
-            if ((writeMethod == RFIDWriteMethod.Direct) || (writeMethod == RFIDWriteMethod.BlockWrite)) {
+            if ((writeMethod == RFIDWriteMethod.MultiWrite) || (writeMethod == RFIDWriteMethod.BlockWrite)) {
                 writeRecordLength++;     // add byte for write method type code
             }
 
@@ -2540,7 +2540,7 @@ using RFID.ReaderComm;
 
             if (writeMethod != RFIDWriteMethod.Default) {
                 byte readWriteFlags = 0x00;
-                readWriteFlags = (byte) ((writeMethod == RFIDWriteMethod.Direct) ? 0x00 : 0x01);
+                readWriteFlags = (byte) ((writeMethod == RFIDWriteMethod.MultiWrite) ? 0x00 : 0x01);
                 if (doInitialSetup == true)
                     readWriteFlags |= 0x02;
 
@@ -2599,9 +2599,8 @@ using RFID.ReaderComm;
             UInt32 lockState = 0;
 
             if (killPwdLock != RFIDLockState.NoChange) {
-                // Requests carrying the LockPermanentlyAlt bits are refused before anything is
-                // sent.
-                if ((killPwdLock & (RFIDLockState.LockPermanentlyAlt)) == RFIDLockState.LockPermanentlyAlt) {
+                // Requests carrying the PermaLock bit are refused before anything is sent.
+                if ((killPwdLock & (RFIDLockState.PermaLock)) == RFIDLockState.PermaLock) {
                     return RFIDStatus.FAILED;
                 }
                 if ((killPwdLock & RFIDLockState.Lock) != 0) {
@@ -2613,7 +2612,7 @@ using RFID.ReaderComm;
             }
 
             if (accessPwdLock != RFIDLockState.NoChange) {
-                if ((accessPwdLock & (RFIDLockState.LockPermanentlyAlt)) == RFIDLockState.LockPermanentlyAlt) {
+                if ((accessPwdLock & (RFIDLockState.PermaLock)) == RFIDLockState.PermaLock) {
                     return RFIDStatus.FAILED;
                 }
                 if ((accessPwdLock & RFIDLockState.Lock) != 0) {
@@ -2625,7 +2624,7 @@ using RFID.ReaderComm;
             }
 
             if (epcLock != RFIDLockState.NoChange) {
-                if ((epcLock & (RFIDLockState.LockPermanentlyAlt)) == RFIDLockState.LockPermanentlyAlt) {
+                if ((epcLock & (RFIDLockState.PermaLock)) == RFIDLockState.PermaLock) {
                     return RFIDStatus.FAILED;
                 }
                 if ((epcLock & RFIDLockState.Lock) != 0) {
@@ -2637,7 +2636,7 @@ using RFID.ReaderComm;
             }
 
             if (userDataLock != RFIDLockState.NoChange) {
-                if ((userDataLock & (RFIDLockState.LockPermanentlyAlt)) == RFIDLockState.LockPermanentlyAlt) {
+                if ((userDataLock & (RFIDLockState.PermaLock)) == RFIDLockState.PermaLock) {
                     return RFIDStatus.FAILED;
                 }
                 if ((userDataLock & RFIDLockState.Lock) != 0) {

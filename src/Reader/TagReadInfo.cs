@@ -3,6 +3,14 @@ namespace RFID.Reader
     public class TagReadInfo:SensorInfo
     {
         /// <summary>
+        /// Values of the type byte (the antenna byte) of a streamed tag record: antennas 0 to 3.
+        /// </summary>
+        public const int TAG_RESPONSE_TAG = 0;
+        public const int TAG_RESPONSE_TAG_ALT = 1;
+        public const int TAG_RESPONSE_SENSOR = 2;
+        public const int TAG_RESPONSE_EPIC = 3;
+
+        /// <summary>
         /// A fresh read starts with OK status, antenna 0 and empty codes.
         /// </summary>
         public TagReadInfo()//Default Constructor
