@@ -361,9 +361,9 @@ using RFID.ReaderComm;
         public RFIDStatus GetModuleReaderId( ref string readerId ) {
             // get reader id from module
             int responseBufferLength = client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Module, (byte) ModuleCommands.GET_READER_ID );
-            // Big-endian 32-bit reader id. For example, 00 01 02 03 gives 66051. A first byte of
-            // 0x80 or more yields a negative number because the result is an int.
-            int id = ((((responseBuffer[0]*256) + responseBuffer[1])*256) + responseBuffer[2])*256 + responseBuffer[3];
+            // Big-endian unsigned 32-bit reader id. For example, 00 01 02 03 gives 66051 and
+            // 80 00 00 00 gives 2147483648.
+            uint id = (((((uint) responseBuffer[0]*256) + responseBuffer[1])*256) + responseBuffer[2])*256 + responseBuffer[3];
             readerId = id.ToString();
             return RFIDStatus.OK;
         }
