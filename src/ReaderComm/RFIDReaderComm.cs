@@ -50,7 +50,9 @@ namespace RFID.ReaderComm
 
 		#region Dipose()
         private bool disposed = false;
-        SafeFileHandle handle = new SafeFileHandle(IntPtr.Zero, true);
+        // Not owned: on Unix 0 is a real descriptor (stdin, or whatever socket reuses it), which
+        // Dispose would otherwise close.
+        SafeFileHandle handle = new SafeFileHandle(IntPtr.Zero, false);
 
 		public void Dispose()
 		{
