@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using RFID.Reader;
+using RFID.ReaderComm;
+using ReaderStandIn;
+using Xunit;
+
+namespace RFID.Tests
+{
+    public class ConnectionTests : StandInTest
+    {
+        [Fact]
+        public void TlsOnPort5080()
+        {
+            StandInReader secure = new StandInReader("127.0.0.1", 5080);
+            secure.Start();
+            RFIDReader tls = new RFIDReader("127.0.0.1", 5080);
+            try
+            {
+                tls.TLSHostName = StandInReader.CertificateName;
+                string type;
+                Assert.Equal(RFIDStatus.OK, tls.SetReaderName("Secure"));
+                tls.GetReaderType(out type);
+                Assert.Equal("RFID Reader S33111", type);
+                Assert.True(tls.isConnected());
+            }
+            finally
+            {
+                tls.Shutdown();
+                secure.Stop();
+            }
+        }
+
+        [Fact]
+        public void ConnectionStateAndShutdown()
+        {
+            string type;
+            Assert.False(reader.isConnected());
+            reader.GetReaderType(out type);
+            Assert.True(reader.isConnected());
+            Assert.True(reader.ClearedToSend());
+            Assert.Equal("127.0.0.1", reader.GetLocalIpAddress());
+
+            reader.Shutdown();
+            Assert.False(reader.isConnected());
+            RFIDReader again = new RFIDReader("127.0.0.1", (ushort)standIn.Port);
+            Assert.Equal(RFIDStatus.OK, again.GetReaderType(out type));
+            again.Shutdown();
+        }
+
+        [Fact]
+        public void SetIPv4CommLinkMovesTheNextCommand()
+        {
+            StandInReader second = new StandInReader();
+            second.Start();
+            string type;
+            reader.GetReaderType(out type);
+            Assert.Equal(standIn.Port, standIn.LastCommandPort);
+
+            reader.SetIPv4CommLink("127.0.0.1", (ushort)second.Port);
+            Assert.Equal(RFIDStatus.OK, reader.GetReaderType(out type));
+            Assert.Equal(second.Port, second.LastCommandPort);
+            second.Stop();
+        }
+
+        [Fact]
+        public void SetIPv6AddressSendsOverIPv6()
+        {
+            StandInReader v6 = new StandInReader("::1");
+            v6.Start();
+            RFIDReader overV6 = new RFIDReader("127.0.0.1", (ushort)v6.Port);
+            try
+            {
+                overV6.SetIPv6Address("::1");
+                string type;
+                Assert.Equal(RFIDStatus.OK, overV6.GetReaderType(out type));
+                Assert.Equal("::1", overV6.GetLocalIpAddress());
+            }
+            finally
+            {
+                overV6.Shutdown();
+                v6.Stop();
+            }
+        }
+
+        [Fact]
+        public void BadCommandFallsBackToTheDeprecatedName()
+        {
+            standIn.OldFirmware = true;
+            string name;
+            Assert.Equal(RFIDStatus.OK, reader.SetReaderName("Old firmware"));
+            reader.GetReaderName(out name);
+            Assert.Equal("Old firmware", name);
+        }
+
+        [Fact]
+        public void RawSendReceiveByteAndClear()
+        {
+            TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            RFIDReaderComm comm = new RFIDReaderComm("127.0.0.1", (ushort)((IPEndPoint)peer.LocalEndpoint).Port);
+            comm.ClearStreamTimeout = 300;
+            TextWriter console = Console.Out;
+            try
+            {
+                comm.SendMessageNoReply(ReaderSubsystem.SendRawData, 0, new byte[] { 0x01, 0x02, 0x03 }, 3);
+                using (TcpClient other = peer.AcceptTcpClient())
+                {
+                    NetworkStream stream = other.GetStream();
+                    byte[] sent = new byte[3];
+                    Assert.Equal(3, stream.Read(sent, 0, 3));
+                    Assert.Equal(new byte[] { 0x01, 0x02, 0x03 }, sent);
+
+                    stream.Write(new byte[] { 0x41, 0x59, 0x5A }, 0, 3);
+                    byte[] received = new byte[8];
+                    Assert.Equal(1, comm.DoReceiveByte(ref received, received.Length));
+                    Assert.Equal(0x41, received[0]);
+
+                    // ClearBufferedInput shows what it drains on the console.
+                    StringWriter drained = new StringWriter();
+                    Console.SetOut(TextWriter.Synchronized(drained));
+                    comm.ClearBufferedInput();
+                    Console.SetOut(console);
+                    Assert.Contains("59-5A", drained.ToString());
+                }
+            }
+            finally
+            {
+                Console.SetOut(console);
+                comm.Shutdown();
+                peer.Stop();
+            }
+        }
+    }
+}
