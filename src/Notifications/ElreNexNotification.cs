@@ -56,7 +56,9 @@ namespace RFID.Notifications
 
 				//Set SocketList.Count to 0 if a new connection request is not waiting
 				//Select() times out after 100 microseconds to avoid exhuasting CPU
-				Socket.Select(dummyList, null, null, 100);
+				// Select throws once StopListening has closed the socket, which ends the loop.
+				try { Socket.Select(dummyList, null, null, 100); }
+				catch (ObjectDisposedException) { break; }
 
 				// The flag is checked again because StopListening may have closed the socket while
 				// Select was waiting.
@@ -68,23 +70,23 @@ namespace RFID.Notifications
 					mCommThread.Start();
 				}
 			}
-			// Only the most recent connection's thread is aborted. Earlier client threads keep
-			// running.
+			// Only the most recent connection's thread is waited for: StopListening closed its
+			// stream, which ends it. Earlier client threads keep running.
 			if (mCommThread != null)
 			{
-				Console.WriteLine("Killing comm thread");
-				mCommThread.Abort();
+				Console.WriteLine("Waiting for comm thread");
+				mCommThread.Join();
 				mCommThread = null;
-				Console.WriteLine("Comm thread aborted");
+				Console.WriteLine("Comm thread ended");
 			}
 			Console.WriteLine("Stopping server");
 			server.Stop();
 			Console.WriteLine("Server Stopped");
 		}
 
-		public void StartListeningInThread() /*Not Implemented*/
+		public void StartListeningInThread()
 		{
-
+			new System.Threading.Thread(StartListening).Start();
 		}
 
 		/// <summary>

@@ -110,7 +110,7 @@ namespace RFID.Notifications
 		public byte[] messageData;
 
 		/// <summary>
-		/// Never set from the message; the type byte is at messageData[18].
+		/// The message type, byte 18 of the message.
 		/// </summary>
 		public byte messageId { get; set; }
 

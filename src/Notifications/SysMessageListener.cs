@@ -85,13 +85,13 @@ namespace RFID.Notifications
 					// The sender address comes from bytes 4..7 of the payload, not from the
 					// socket's remote endpoint.
 					String clientIpAddress = String.Format("{0}.{1}.{2}.{3}", dataBytes[4], dataBytes[5], dataBytes[6], dataBytes[7]);
-					// Byte 18 holds the message type. Antenna connection changes have no case
-					// here, so they arrive as OtherMessage.
+					// Byte 18 holds the message type.
 					switch (dataBytes[18])
 					{
 						case 0x01: { RaiseReaderBooted("Reader Boot Event.", clientIpAddress, dataBytes); break; }
 						case 0x10: { RaiseGPIChangedNotice(clientIpAddress, dataBytes); break; }
 						case 0x20: { RaiseCurrentTemperatureNotice(clientIpAddress, dataBytes); break; }
+						case 0x30: { RaiseAntennaConnectionChangedNotice(clientIpAddress, dataBytes); break; }
 						case 0xA0: { RaiseOverTempertureAlert(clientIpAddress, 0, dataBytes); break; }
 						case 0xA1: { RaiseOverTempertureAlert(clientIpAddress, 1, dataBytes); break; }
 						case 0xA2: { RaiseOverTempertureAlert(clientIpAddress, 2, dataBytes); break; }
@@ -161,6 +161,7 @@ namespace RFID.Notifications
 		private void RaiseOverTempertureAlert(string ipAddress, byte alertLevel, byte[] message)
 		{
 			ElreNexTemperatureEventArgs args = new ElreNexTemperatureEventArgs(ipAddress, message);
+			args.level = alertLevel;
 			switch (alertLevel)
 			{
 				case ElreNexTemperatureEventArgs.OVERTEMP_WARNING:
@@ -172,8 +173,7 @@ namespace RFID.Notifications
 					args.StrData = string.Format("Over-Temperature Alarm: {0}", args.moduleTemperature);
 					break;
 				case ElreNexTemperatureEventArgs.HIT_UPPER_TEMP_LIMIT:
-					// This level carries no reading, so the fixed limit is reported. The level
-					// property is never set.
+					// This level carries no reading, so the fixed limit is reported.
 					args.moduleTemperature = 85.0;
 					args.StrData = "Temperature Limit (85C) hit";
 					break;
@@ -235,6 +235,7 @@ namespace RFID.Notifications
 		private void RaiseOtherNotice(string ipAddress, byte[] message)
 		{
 			ElreNexOtherEventArgs args = new ElreNexOtherEventArgs(ipAddress, message);
+			args.messageId = message[18];
 			// Byte 2 is used as the dump length. A value above the array length makes BitConverter
 			// throw.
 			args.StrData = string.Format("Other {0}: {1}", message[18], BitConverter.ToString(message, 0, message[2]));
