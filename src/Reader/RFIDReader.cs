@@ -312,10 +312,12 @@ using RFID.ReaderComm;
                     client = null;
                 }
                 savedReceiveTimeout = 0;
+                // Cancel before waking the worker, so that the session it wakes into ends at once
+                // instead of handing the tag callback empty records from the closed link.
+                continuousReadWorker.CancelAsync();
                 if(continuousReadCallback != null || continuousReadCallback2 != null) {
                     mre.Set();
                 }
-                continuousReadWorker.CancelAsync();
                 continuousReadCallback = null;
                 continuousReadCallback2 = null;
             } catch (Exception e) {
