@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using RFID.Reader;
 using RFID.ReaderComm;
 using ReaderStandIn;
@@ -129,6 +130,53 @@ namespace RFID.Tests
             finally
             {
                 Console.SetOut(console);
+                comm.Shutdown();
+                peer.Stop();
+            }
+        }
+
+        [Fact]
+        public void FaultyRepliesRaiseTheirExceptions()
+        {
+            byte[][] replies = {
+                new byte[] { 0xB9, 0x9B, 0x00, 0x0A, 0xFE, 0x00, 0x20, 0xF4, 0x0D, 0x0A },  // bad command
+                new byte[] { 0xB9, 0x9B, 0x00, 0x0A, 0xFF, 0x10, 0x00, 0x00, 0x0D, 0x0A },  // internal timeout
+                new byte[] { 0xB9, 0x9B, 0x00, 0x0A, 0xFF, 0x05, 0x00, 0x00, 0x0D, 0x0A },  // other error
+                new byte[] { 0xB9, 0x9B, 0x00, 0x09, 0xA1, 0x01, 0x00, 0x0D, 0x0A },        // checksum should be A9
+                new byte[] { 0xB9, 0x9B, 0x00, 0x09, 0x11, 0x01, 0x19, 0x0D, 0x0A },        // reply to another id
+                new byte[] { 0xB9, 0x9B, 0x00, 0x09, 0xA1, 0x01, 0xA9, 0x0D, 0x0B },        // bad trailer
+                new byte[] { 0xB9, 0x9B, 0x00, 0x09, 0xA1, 0x01, 0xA9, 0x0D, 0x0A }         // good
+            };
+            TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+            peer.Start();
+            Task serve = Task.Run(() => {
+                using (TcpClient other = peer.AcceptTcpClient())
+                {
+                    Connection link = new Connection(other, other.GetStream(), 0);
+                    foreach (byte[] reply in replies)
+                    {
+                        link.ReadFrame();
+                        link.SendRaw(reply);
+                    }
+                }
+            });
+            RFIDReaderComm comm = new RFIDReaderComm("127.0.0.1", (ushort)((IPEndPoint)peer.LocalEndpoint).Port);
+            byte[] buffer = new byte[1000];
+            Func<object> send = () => comm.SendMessage(ref buffer, buffer.Length, ReaderSubsystem.RFID_Controller, 0xA0);
+            try
+            {
+                Assert.Equal(0xA0, Assert.Throws<BadCommandException>(send).commandCode);
+                Assert.Contains("Internal Timeout", Assert.Throws<ReaderInternalTimeoutResponse>(send).Message);
+                Assert.Throws<ReaderReceivedErrorResponse>(send);
+                Assert.Throws<ReaderCommException>(send);
+                Assert.Throws<ReaderCommException>(send);
+                Assert.Throws<ReaderCommException>(send);
+                Assert.Equal(1, (int)send());
+                Assert.Equal(1, buffer[0]);
+                Assert.True(serve.Wait(5000));
+            }
+            finally
+            {
                 comm.Shutdown();
                 peer.Stop();
             }
