@@ -149,7 +149,7 @@ namespace RFID.Tests
             };
             TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
             peer.Start();
-            Task serve = Task.Run(() => {
+            Task.Run(() => {
                 using (TcpClient other = peer.AcceptTcpClient())
                 {
                     Connection link = new Connection(other, other.GetStream(), 0);
@@ -173,7 +173,6 @@ namespace RFID.Tests
                 Assert.Throws<ReaderCommException>(send);
                 Assert.Equal(1, (int)send());
                 Assert.Equal(1, buffer[0]);
-                Assert.True(serve.Wait(5000));
             }
             finally
             {

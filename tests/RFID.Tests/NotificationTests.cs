@@ -2,35 +2,18 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using RFID.Notifications;
 using RFID.Reader;
 using Xunit;
+using static RFID.Tests.StandInTest;
 
 namespace RFID.Tests
 {
     public class NotificationTests
     {
-        private static int FreePort(SocketType type, ProtocolType protocol)
-        {
-            using (Socket probe = new Socket(AddressFamily.InterNetwork, type, protocol))
-            {
-                probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-                return ((IPEndPoint)probe.LocalEndPoint).Port;
-            }
-        }
-
-        private static void WaitFor(Func<bool> condition)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(5);
-            while (!condition() && DateTime.UtcNow < end)
-                Thread.Sleep(20);
-            Assert.True(condition(), "timed out waiting");
-        }
-
         /// <summary>
         /// A system message as the listener reads it: sender address in bytes 4..7, uptime 9..12,
         /// count 14..17, type 18 and the values from 19.

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using RFID.Reader;
 using Xunit;
@@ -247,10 +246,7 @@ namespace RFID.Tests
         [Fact]
         public void IpV4ConfigurationMovesTheLink()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            ushort newPort = (ushort)((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            ushort newPort = (ushort)FreePort(SocketType.Stream, ProtocolType.Tcp);
 
             Assert.Equal(RFIDStatus.OK, reader.SetIpV4Info(false, "127.0.0.1", "255.255.255.0", "127.0.0.254", "127.0.0.53", newPort));
             bool dhcp = true;

@@ -1,5 +1,9 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using RFID.Reader;
+using Xunit;
 using ReaderStandIn;
 
 namespace RFID.Tests
@@ -23,6 +27,23 @@ namespace RFID.Tests
         {
             reader.Shutdown();
             standIn.Stop();
+        }
+
+        internal static void WaitFor(Func<bool> condition, int milliseconds = 5000)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            while (!condition() && DateTime.UtcNow < end)
+                Thread.Sleep(20);
+            Assert.True(condition(), "timed out waiting");
+        }
+
+        internal static int FreePort(SocketType type, ProtocolType protocol)
+        {
+            using (Socket probe = new Socket(AddressFamily.InterNetwork, type, protocol))
+            {
+                probe.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                return ((IPEndPoint)probe.LocalEndPoint).Port;
+            }
         }
     }
 }

@@ -28,14 +28,6 @@ namespace RFID.Tests
             SynchronizationContext.SetSynchronizationContext(null);
         }
 
-        private static void WaitFor(Func<bool> condition, int milliseconds = 5000)
-        {
-            DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds);
-            while (!condition() && DateTime.UtcNow < end)
-                Thread.Sleep(20);
-            Assert.True(condition(), "timed out waiting");
-        }
-
         private static string Describe(SimulatedTag tag)
         {
             return string.Format("{0} {1} {2}", BitConverter.ToString(tag.Epc), tag.Rssi / 10.0, tag.Antenna);
