@@ -376,8 +376,8 @@ using RFID.ReaderComm;
         /// antenna id in byte 1.
         /// </summary>
         public RFIDStatus SetModulePowerSetting( double readPower, double writePower ) {
-            int iPower = (int) (readPower*100.0);
-            int oPower = (int) (writePower*100.0);
+            int iPower = (int) Math.Round( readPower*100.0 );
+            int oPower = (int) Math.Round( writePower*100.0 );
             byte[] dataBytes = new byte[ 6 ];
             dataBytes[0] = 0x00; // actual power
             dataBytes[1] = 0x00;
@@ -396,8 +396,8 @@ using RFID.ReaderComm;
         /// 275.5, so it returns FAILED before anything is sent.
         /// </summary>
         public RFIDStatus SetAntennaPowerSetting( UInt32 antennaId, double readPower, double writePower ) {
-            int iPower = (int) (readPower*100.0);
-            int oPower = (int) (writePower*100.0);
+            int iPower = (int) Math.Round( readPower*100.0 );
+            int oPower = (int) Math.Round( writePower*100.0 );
 
             // check that power settings are multiples of 0.1 dBm
             if ((Math.Truncate( iPower/10.0 ) != readPower*10.0)) {
@@ -1302,10 +1302,10 @@ using RFID.ReaderComm;
             data[dataCount++] = (byte) (notificationInterval & 0xFF);
             data[dataCount++] = (byte) ((alertInterval >> 8) & 0xFF);
             data[dataCount++] = (byte) (alertInterval & 0xFF);
-            UInt16 threshold = (UInt16) ((warningThreshold)*100.0);
+            UInt16 threshold = (UInt16) Math.Round( (warningThreshold)*100.0 );
             data[dataCount++] = (byte) ((threshold >> 8) & 0xFF);
             data[dataCount++] = (byte) (threshold & 0xFF);
-            threshold = (UInt16) ((alertThreshold)*100.0);
+            threshold = (UInt16) Math.Round( (alertThreshold)*100.0 );
             data[dataCount++] = (byte) ((threshold >> 8) & 0xFF);
             data[dataCount++] = (byte) (threshold & 0xFF);
 
@@ -1854,9 +1854,9 @@ using RFID.ReaderComm;
         }
         /// <summary>
         /// Receives and decodes one message of a continuous read. A one-byte 0xAB message marks the
-        /// end of the stream and sets clearedToSend, so later commands may be sent. An empty
-        /// message gives FAILED. Timeouts give TIMEOUT. Other exceptions are logged and the current
-        /// result is returned.
+        /// end of the stream and sets clearedToSend, so later commands may be sent. A 5-byte
+        /// keepalive ending in 0x7F gives KEEPALIVE. An empty message gives FAILED. Timeouts give
+        /// TIMEOUT. Other exceptions are logged and the current result is returned.
         /// </summary>
         public RFIDStatus ReadNextTag( ref TagReadInfo readInfo ) {
             RFIDStatus result = RFIDStatus.OK;
@@ -1869,6 +1869,8 @@ using RFID.ReaderComm;
                 } else if ((responseBufferLength == 1) && (responseBuffer[0] == 0xAB)) {
                     client.clearedToSend = true;
                     return RFIDStatus.DONE;
+                } else if ((responseBufferLength == 5) && (responseBuffer[responseBufferLength - 1] == 0x7F)) {
+                    return RFIDStatus.KEEPALIVE;
                 } else if (responseBufferLength <= 5) {
                     readInfo.EPC = "Bad Response";
                     result = RFIDStatus.FAILED;

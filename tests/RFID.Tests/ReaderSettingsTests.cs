@@ -72,22 +72,22 @@ namespace RFID.Tests
         public void Power()
         {
             double read = 0, write = 0;
-            Assert.Equal(RFIDStatus.OK, reader.SetModulePowerSetting(27.5, 26.0));
+            Assert.Equal(RFIDStatus.OK, reader.SetModulePowerSetting(20.4, 19.9));
             reader.GetModulePowerSetting(ref read, ref write);
-            Assert.Equal(27.5, read);
-            Assert.Equal(26.0, write);
+            Assert.Equal(20.4, read);
+            Assert.Equal(19.9, write);
 
-            Assert.Equal(RFIDStatus.OK, reader.SetAntennaPowerSetting(2, 25.5, 24.0));
+            Assert.Equal(RFIDStatus.OK, reader.SetAntennaPowerSetting(2, 20.4, 19.9));
             Assert.Equal(RFIDStatus.FAILED, reader.SetAntennaPowerSetting(1, 27.55, 24.0));
             double[] reads = new double[4], writes = new double[4];
             reader.GetPowerSetting(ref reads, ref writes);
-            Assert.Equal(new[] { 30.0, 30.0, 25.5, 30.0 }, reads);
-            Assert.Equal(new[] { 30.0, 30.0, 24.0, 30.0 }, writes);
+            Assert.Equal(new[] { 30.0, 30.0, 20.4, 30.0 }, reads);
+            Assert.Equal(new[] { 30.0, 30.0, 19.9, 30.0 }, writes);
             int count;
             reads = new double[4];
             reader.GetPowerSetting(out count, ref reads, ref writes);
             Assert.Equal(4, count);
-            Assert.Equal(25.5, reads[2]);
+            Assert.Equal(20.4, reads[2]);
         }
 
         [Fact]
@@ -306,12 +306,12 @@ namespace RFID.Tests
 
             UInt16 notices = 0, alerts = 0;
             double warning = 0, alarm = 0;
-            Assert.Equal(RFIDStatus.OK, reader.SetTempNotificationSetup(120, 15, 70.5, 84.25));
+            Assert.Equal(RFIDStatus.OK, reader.SetTempNotificationSetup(120, 15, 45.3, 70.1));
             Assert.Equal(RFIDStatus.OK, reader.GetTempNotificationSetup(ref notices, ref alerts, ref warning, ref alarm));
             Assert.Equal(120, notices);
             Assert.Equal(15, alerts);
-            Assert.Equal(70.5, warning);
-            Assert.Equal(84.25, alarm);
+            Assert.Equal(45.3, warning);
+            Assert.Equal(70.1, alarm);
 
             byte gpio = 0;
             reader.SetGeneralPurposeOutputs(0x05);

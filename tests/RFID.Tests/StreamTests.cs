@@ -124,6 +124,17 @@ namespace RFID.Tests
             reader.StopContinuousRead();
             WaitFor(() => items.Any(i => i.status == RFIDStatus.DONE));
             Assert.DoesNotContain(items, i => i.status == RFIDStatus.OK);
+
+            // The tag stream sends the same keepalive record to the keepalive callback, not the tag handler.
+            keepalives = 0;
+            ConcurrentQueue<TagReadInfo> tags = new ConcurrentQueue<TagReadInfo>();
+            streamer = new RFIDReader("127.0.0.1", (ushort)standIn.Port, (TagReadHandler)(tag => tags.Enqueue(tag)));
+            streamer.SetTagReadKeepaliveCallback((status, r) => Interlocked.Increment(ref keepalives));
+            streamer.StartContinuousRead(200);
+            WaitFor(() => keepalives >= 2);
+            streamer.StopContinuousRead();
+            WaitFor(() => tags.Any(t => t.status == RFIDStatus.DONE));
+            Assert.All(tags, t => Assert.Equal(RFIDStatus.DONE, t.status));
         }
 
         [Fact]
