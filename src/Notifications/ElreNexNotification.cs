@@ -21,9 +21,10 @@ namespace RFID.Notifications
 		public event ErrorEventHandler ErrorEvent;
 
 
-		public bool Listening = false;
+		public volatile bool Listening = false;   // cleared by StopListening from another thread
 		private System.Threading.Thread mCommThread = null;
 		private MessageHandler mh = null;
+		internal ArrayList handlers = ArrayList.Synchronized(new ArrayList());   // open connections, for StopListening
 
 		public ElreNexListener(string _ipAddress, int _port)
 		{
@@ -42,8 +43,8 @@ namespace RFID.Notifications
 		}
 
 		/// <summary>
-		/// Blocks the caller until StopListening. Each accepted client gets its own thread, but
-		/// only the newest handler and thread are kept.
+		/// Blocks the caller until StopListening. Each accepted client gets its own thread; every
+		/// open handler is kept until its connection ends, but only the newest thread is joined.
 		/// </summary>
 		public void StartListening()
 		{
@@ -65,13 +66,14 @@ namespace RFID.Notifications
 				if (Listening && dummyList.Contains(server.Server))
 				{
 					mh = new MessageHandler(server.AcceptTcpClient(), this);
+					handlers.Add(mh);
 					RaiseNewConnection("New Connection.", mh.ClientIPAddress);
 					mCommThread = new System.Threading.Thread(mh.HandleNotification);
 					mCommThread.Start();
 				}
 			}
-			// Only the most recent connection's thread is waited for: StopListening closed its
-			// stream, which ends it. Earlier client threads keep running.
+			// Only the most recent connection's thread is waited for: StopListening closed every
+			// handler's stream, which ends each thread.
 			if (mCommThread != null)
 			{
 				Console.WriteLine("Waiting for comm thread");
@@ -90,16 +92,16 @@ namespace RFID.Notifications
 		}
 
 		/// <summary>
-		/// Closing the listening socket wakes Select. Closing the stream makes the blocked ReadLine
-		/// throw, which ends the handler.
+		/// Closing the listening socket wakes Select. Closing each open stream makes its blocked
+		/// ReadLine throw, which ends that handler.
 		/// </summary>
 		public void StopListening()
 		{
 			Listening = false;
 			server.Server.Close();
-			if (mh != null) /* Lets server know that client initiated socket close */
+			foreach (MessageHandler open in handlers.ToArray()) /* Lets server know that client initiated socket close */
 			{
-				mh.Close();
+				open.Close();
 			}
 
 		}
@@ -153,13 +155,14 @@ namespace RFID.Notifications
 		public void HandleNotification()
 		{
 
-			System.IO.StreamWriter sw = new System.IO.StreamWriter(ClientStream);
-			System.IO.StreamReader sr = new System.IO.StreamReader(sw.BaseStream);
 			string sTemp;
 			string sMessage = "";
 
 			try
 			{
+				// Inside the try: StopListening may have closed the stream before this thread ran.
+				System.IO.StreamWriter sw = new System.IO.StreamWriter(ClientStream);
+				System.IO.StreamReader sr = new System.IO.StreamReader(sw.BaseStream);
 				while ((sTemp = sr.ReadLine()) != null)
 				{
 					// The newline is added back because ReadLine strips it.
@@ -174,9 +177,10 @@ namespace RFID.Notifications
 			}
 			finally
 			{
-				// Always raises a final message, which holds whatever is left in sMessage,
-				// normally "".
-				myListener.RaiseMessageReceived(sMessage, ClientIPAddress);
+				// Raises a final message only when something is left in sMessage.
+				if (sMessage != "")
+					myListener.RaiseMessageReceived(sMessage, ClientIPAddress);
+				myListener.handlers.Remove(this);
 				myListener.RaiseClosedConnection("Connection Closed.", ClientIPAddress);
 				this.Close();
 				this.ClientStream.Dispose();

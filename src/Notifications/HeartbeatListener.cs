@@ -11,7 +11,7 @@ namespace RFID.Notifications
 	public class HeartbeatListener
 	{
 		ushort mHeartbeatPort = 3988;
-		bool mListenerActive = false;
+		volatile bool mListenerActive = false;
 		System.Threading.Thread mHeartbeatThread = null;
 		public HeartbeatEventHandler heartbeatEvent = null;
 
@@ -27,6 +27,7 @@ namespace RFID.Notifications
 		public void Start()
 		{
 			//Set up the thread object.
+			mListenerActive = true;     // before the thread starts, so an early Stop is not overwritten
 			mHeartbeatThread = new System.Threading.Thread(Listen);
 			mHeartbeatThread.Start();
 		}
@@ -46,7 +47,6 @@ namespace RFID.Notifications
 			listenerSocket.ExclusiveAddressUse = false;
 			listenerSocket.Bind(localEndPoint);
 
-			mListenerActive = true;
 			while (mListenerActive)
 			{
 				try
@@ -66,10 +66,11 @@ namespace RFID.Notifications
 					Console.WriteLine(e.Message);
 				}
 			}//while
+			listenerSocket.Close();
 		}//Listen
 
 		/// <summary>
-		/// Only clears the flag; the socket is never closed here.
+		/// Only clears the flag; the receive loop closes the socket once it wakes.
 		/// </summary>
 		public void Stop() { mListenerActive = false; }
 

@@ -56,9 +56,8 @@ namespace RFID.Notifications
 							complete = true;
 						break;
 					case XmlNodeType.Text:
-						// Add throws on a duplicate element name, so a heartbeat that repeats a
-						// text element makes the constructor fail.
-						Add(nodeName, xmlReader.Value);
+						// A repeated element name keeps its first value.
+						TryAdd(nodeName, xmlReader.Value);
 						break;
 					case XmlNodeType.XmlDeclaration:
 						break;

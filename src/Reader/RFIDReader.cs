@@ -300,7 +300,7 @@ using RFID.ReaderComm;
         }
 
         /// <summary>
-        /// Closes and drops the connection, wakes the read worker if a tag callback is set, and
+        /// Closes and drops the connection, wakes the read worker if a stream callback is set, and
         /// requests its cancellation. After this, client is null, and members that dereference
         /// client throw until a new reader is made. Exceptions are only written to the console.
         /// </summary>
@@ -315,7 +315,7 @@ using RFID.ReaderComm;
                 // Cancel before waking the worker, so that the session it wakes into ends at once
                 // instead of handing the tag callback empty records from the closed link.
                 continuousReadWorker.CancelAsync();
-                if(continuousReadCallback != null || continuousReadCallback2 != null) {
+                if(continuousReadCallback != null || continuousReadCallback2 != null || readSensorDataCallback != null) {
                     mre.Set();
                 }
                 continuousReadCallback = null;
@@ -556,8 +556,8 @@ using RFID.ReaderComm;
 
         /// <summary>
         /// Read-modify-write of the Gen2 block. Session s goes into bits 4-5 of byte 3 and bits 5-7
-        /// of byte 0. For example, session 2 ORs 0x20 into byte 3 and 0x40 into byte 0. The status
-        /// of the read is not checked before writing.
+        /// of byte 0. For example, session 2 ORs 0x20 into byte 3 and 0x40 into byte 0. If the read
+        /// fails, nothing is written.
         /// </summary>
         public RFIDStatus SetSessionParameter( byte sessionParam ) {
             if ((sessionParam < 0) || (sessionParam > 3)) {
@@ -567,6 +567,8 @@ using RFID.ReaderComm;
 
                 // read the Gen2 parameters
                 RFIDStatus result = GetGen2Params( ref gen2Params );
+                if (result != RFIDStatus.OK)
+                    return result;
 
                 // update the target value
                 byte andMask = 0xCF;
@@ -1019,10 +1021,10 @@ using RFID.ReaderComm;
                 return RFIDStatus.FAILED;
             }
 
-            int byteCount = readerName.Length;
+            int byteCount = System.Text.Encoding.UTF8.GetByteCount( readerName );
             byte[] url = new byte[ byteCount ];
             byte[] strBytes = System.Text.Encoding.UTF8.GetBytes( readerName );
-            for (int ii = 0; ii < readerName.Length; ii++) url[ii] = strBytes[ii];
+            for (int ii = 0; ii < byteCount; ii++) url[ii] = strBytes[ii];
             bool fAttempt2 = false;
             try {
                 client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.SET_READER_NAME, url, byteCount );
@@ -1243,16 +1245,15 @@ using RFID.ReaderComm;
         }
 
         /// <summary>
-        /// The request is the enabled flag followed by the server name bytes. The buffer is sized
-        /// from the character count.
+        /// The request is the enabled flag followed by the server name's UTF-8 bytes.
         /// </summary>
         public RFIDStatus SetSntpConfig( bool Enabled, string SntpServerName ) {
-            int dataLength = SntpServerName.Length + 1;
+            int dataLength = System.Text.Encoding.UTF8.GetByteCount( SntpServerName ) + 1;
             byte[] data = new byte[ dataLength ];
             data[0] = (byte) (Enabled ? 1 : 0);
             if (SntpServerName.Length > 0) {
                 byte[] url = System.Text.Encoding.UTF8.GetBytes( SntpServerName );
-                Array.Copy( url, 0, data, 1, SntpServerName.Length );
+                Array.Copy( url, 0, data, 1, url.Length );
             }
 
             int responseBufferLength = client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.SET_SNTP_SERVER_CONFIG, data, dataLength );
@@ -1730,8 +1731,8 @@ using RFID.ReaderComm;
         /// Body of the continuous-read worker. It blocks on mre until StartContinuousRead (or
         /// Shutdown) sets it, then drains one read session and waits again. mre is Reset right
         /// after waking, so each Set releases exactly one session. Tag callbacks take priority:
-        /// sensor reading runs only when neither tag callback is set. The outer loop never exits by
-        /// itself; it ends only when a session returns after seeing CancellationPending.
+        /// sensor reading runs only when neither tag callback is set. The outer loop ends when a
+        /// session returns after seeing CancellationPending.
         /// </summary>
         private void ReadContinuous_DoWork( object sender, DoWorkEventArgs e ) {
 
@@ -1740,7 +1741,7 @@ using RFID.ReaderComm;
                 return;
             }
 
-            while (true) {
+            while (!e.Cancel) {
                 mre.WaitOne();
                 mre.Reset();
 
@@ -1785,13 +1786,16 @@ using RFID.ReaderComm;
                     }
                 } else {    // SUCCESS, DONE or FAILED
                     readInfo.status = retVal;
-                    if (continuousReadCallback != null) {
-                        lock(continuousReadCallback) {   // preventing from multiple access.
-                            continuousReadCallback( readInfo );
+                    // Read once: another thread may clear or switch the callbacks meanwhile.
+                    TagReadHandler tagHandler = continuousReadCallback;
+                    TagReadHandler2 tagHandler2 = continuousReadCallback2;
+                    if (tagHandler != null) {
+                        lock(tagHandler) {   // preventing from multiple access.
+                            tagHandler( readInfo );
                         }
-                    } else {
-                        lock(continuousReadCallback2) {   // preventing from multiple access.
-                            continuousReadCallback2( readInfo, this );
+                    } else if (tagHandler2 != null) {
+                        lock(tagHandler2) {   // preventing from multiple access.
+                            tagHandler2( readInfo, this );
                         }
                     }
                 }
@@ -1826,8 +1830,11 @@ using RFID.ReaderComm;
                     }
                 } else {    // SUCCESS, DONE or FAILED
                     sensorInfo.status = retVal;
-                    lock (readSensorDataCallback) {   // preventing from multiple access.
-                        readSensorDataCallback( sensorInfo, this, null );
+                    SensorDataReadHandler sensorHandler = readSensorDataCallback;   // read once, as in ReadTags_DoWork
+                    if (sensorHandler != null) {
+                        lock (sensorHandler) {   // preventing from multiple access.
+                            sensorHandler( sensorInfo, this, null );
+                        }
                     }
                 }
             }
@@ -1856,7 +1863,7 @@ using RFID.ReaderComm;
         /// Receives and decodes one message of a continuous read. A one-byte 0xAB message marks the
         /// end of the stream and sets clearedToSend, so later commands may be sent. A 5-byte
         /// keepalive ending in 0x7F gives KEEPALIVE. An empty message gives FAILED. Timeouts give
-        /// TIMEOUT. Other exceptions are logged and the current result is returned.
+        /// TIMEOUT. Other exceptions are logged and give FAILED.
         /// </summary>
         public RFIDStatus ReadNextTag( ref TagReadInfo readInfo ) {
             RFIDStatus result = RFIDStatus.OK;
@@ -1917,11 +1924,13 @@ using RFID.ReaderComm;
                         return RFIDStatus.FAILED;
                 }
             } catch (InvalidResponseException e) {
+                result = RFIDStatus.FAILED;
                 Console.WriteLine( "ReadNextTag ignoring: " + e.Message );
             } catch (System.TimeoutException) {
                 readInfo.EPC = "Timeout";
                 return RFIDStatus.TIMEOUT;
             } catch (Exception e) {
+                result = RFIDStatus.FAILED;
                 Console.WriteLine( "ReadNextTag ignoring: " + e.Message );
             }
             return result;
@@ -1998,11 +2007,13 @@ using RFID.ReaderComm;
                         break;
                 }
             } catch (InvalidResponseException e) {
+                result = RFIDStatus.FAILED;
                 Console.WriteLine( "ReadNextTag ignoring: " + e.Message );
             } catch (System.TimeoutException) {
                 sensorInfo = new ErrorInfo( "Timeout" );
                 return RFIDStatus.TIMEOUT;
             } catch (Exception e) {
+                result = RFIDStatus.FAILED;
                 Console.WriteLine( "ReadNextTag ignoring: " + e.Message );
             }
             // Callers always get a non-null SensorInfo. Paths that caught an exception or left it
@@ -2073,7 +2084,7 @@ using RFID.ReaderComm;
         /// <summary>
         /// Returns how many extra bytes follow the PC because of XPC1. If PC bit 9 is clear there
         /// is no XPC1. If bit 9 is set and bit 8 is clear, the low byte of PC is stored as XPC1 and
-        /// nothing extra follows. If both bits are set, a two-byte XPC1 is read from bytes 3-4 and
+        /// nothing extra follows. If both bits are set, a two-byte XPC1 is read from bytes 2-3 and
         /// 2 is returned.
         /// </summary>
         private int DecodeXPC1( TagReadInfo tagReadInfo, byte[] responseBuffer ) {
@@ -2082,7 +2093,7 @@ using RFID.ReaderComm;
                     tagReadInfo.XPC1 = (byte) (tagReadInfo.PC & 0xFF);
                     return 0;
                 } else {
-                    tagReadInfo.XPC1 = (UInt16) ((responseBuffer[3] << 8) | (responseBuffer[4]));
+                    tagReadInfo.XPC1 = (UInt16) ((responseBuffer[2] << 8) | (responseBuffer[3]));
                     return 2;
                 }
             } else {
@@ -2125,9 +2136,8 @@ using RFID.ReaderComm;
             GPSInfo gpsInfo = new GPSInfo();
             sensorInfo = gpsInfo;
 
-            // The text length is responseLength - numExtendedBytes + 2. With 8 extended bytes this
-            // is length - 6, so some bytes after the text may be included.
-            gpsInfo.unparsedGpsData = System.Text.Encoding.Default.GetString( responseBuffer, 0, responseLength - numExtendedBytes + 2 );
+            // The text ends just before the type byte, which precedes the extended bytes.
+            gpsInfo.unparsedGpsData = System.Text.Encoding.Default.GetString( responseBuffer, 0, responseLength - (numExtendedBytes + 1) );
             string[] gpsFields = gpsInfo.unparsedGpsData.Split( '|' );
             try {
                 gpsInfo.latitude = ParseGPSField( gpsFields[1] );
@@ -2159,7 +2169,7 @@ using RFID.ReaderComm;
         private RFIDStatus DecodeGPSInfo( out GPSInfo gpsInfo, byte[] responseBuffer, int responseLength, int numExtendedBytes ) {
             gpsInfo = new GPSInfo();
 
-            gpsInfo.unparsedGpsData = System.Text.Encoding.Default.GetString( responseBuffer, 0, responseLength - numExtendedBytes + 2 );
+            gpsInfo.unparsedGpsData = System.Text.Encoding.Default.GetString( responseBuffer, 0, responseLength - (numExtendedBytes + 1) );
             string[] gpsFields = gpsInfo.unparsedGpsData.Split( '|' );
             try {
                 gpsInfo.latitude = ParseGPSField( gpsFields[1] );
@@ -2222,7 +2232,7 @@ using RFID.ReaderComm;
 
             Console.WriteLine( "IMU: {0}", BitConverter.ToString( responseBuffer, 0, responseLength ) );
 
-            imuInfo.unparsedIMUData = System.Text.Encoding.Default.GetString( responseBuffer, 0, responseLength - numExtendedBytes + 2 );
+            imuInfo.unparsedIMUData = System.Text.Encoding.Default.GetString( responseBuffer, 0, responseLength - (numExtendedBytes + 1) );
             string[] imuFields = imuInfo.unparsedIMUData.Split( '|' );
             try {
                 imuInfo.accelerometerX = ParseIMUField( imuFields[1] );
@@ -2730,7 +2740,7 @@ using RFID.ReaderComm;
         /// The program text is sent with a terminating zero byte.
         /// </summary>
         public RFIDStatus SetAutoSensProgram( string macroProgram ) {
-            int dataBytes = macroProgram.Length + 1;
+            int dataBytes = System.Text.Encoding.UTF8.GetByteCount( macroProgram ) + 1;
             byte[] data = new byte[ dataBytes ];
             byte[] url = System.Text.Encoding.UTF8.GetBytes( macroProgram );
             Array.Copy( url, data, url.Length );
@@ -2762,7 +2772,7 @@ using RFID.ReaderComm;
         /// Request layout: the connection number, the text, and a zero terminator.
         /// </summary>
         public RFIDStatus SetConnectionInfo( byte connectionNumber, string connectionString ) {
-            byte[] data = new byte[ connectionString.Length + 2 ];
+            byte[] data = new byte[ System.Text.Encoding.UTF8.GetByteCount( connectionString ) + 2 ];
             data[0] = connectionNumber;
             byte[] connectionStringArray = System.Text.Encoding.UTF8.GetBytes( connectionString );
             Array.Copy( connectionStringArray, 0, data, 1, connectionStringArray.Length );

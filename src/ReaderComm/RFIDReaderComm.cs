@@ -148,6 +148,7 @@ namespace RFID.ReaderComm
             
 			ipAddress = IPAddress.Parse(sIPv6Address);
 			useIPv6Socket = true;
+			Shutdown();
 		}
 
 		// This section provides the client side core functions: connect, send, witing
@@ -508,6 +509,10 @@ namespace RFID.ReaderComm
 				{
                     state.exception = ReaderCommExceptionCodes.ReaderSocketForciblyClosed;
 				}
+				else
+				{
+					state.exception = ReaderCommExceptionCodes.SendCallbackException;
+				}
 
                 state.exceptionMessage = scExcp.ToString();
 				sendDone.Set();
@@ -554,6 +559,8 @@ namespace RFID.ReaderComm
 			catch (Exception excp) 
 			{ 
 				Console.WriteLine("Receive: " + excp.ToString()); 
+				Shutdown();
+				throw new ReaderCommException("Receive: " + excp.Message);
 			}
             
 			if (!receiveDone.WaitOne(ReceiveTimeout)) 
@@ -648,6 +655,7 @@ namespace RFID.ReaderComm
             
 			if (!receiveDone.WaitOne(ReceiveTimeout)) 
 			{
+				Shutdown();     // ends the read left pending, so it takes no later message
 				throw new TimeoutException(System.Reflection.MethodBase.GetCurrentMethod().Name + " (2): " + RFID.Properties.Resources.MsgReceiveTimeout );	
 			}
 
@@ -980,6 +988,7 @@ namespace RFID.ReaderComm
 
             if (!receiveDone.WaitOne(ReceiveByteTimeout))
             {
+                Shutdown();     // ends the read left pending, so it takes no later byte
                 throw new TimeoutException(System.Reflection.MethodBase.GetCurrentMethod().Name + " (2): " + RFID.Properties.Resources.MsgReceiveTimeout);
             }
 
@@ -1089,7 +1098,10 @@ namespace RFID.ReaderComm
 				Console.WriteLine(System.Reflection.MethodBase.GetCurrentMethod().Name + ": " + excp.ToString());
 			}
 
-			clearDone.WaitOne(ClearStreamTimeout);
+			// The drain ends only when nothing more arrives, and its last read is still pending then:
+			// closing the link ends it, so it takes no reply of the next command, which reconnects.
+			if (!clearDone.WaitOne(ClearStreamTimeout))
+				Shutdown();
 		}
 
 		// ClearBufferCallback()

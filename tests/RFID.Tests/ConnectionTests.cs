@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using RFID.Reader;
 using RFID.ReaderComm;
@@ -126,6 +127,17 @@ namespace RFID.Tests
                     Console.SetOut(console);
                     Assert.Contains("59-5A", drained.ToString());
                 }
+
+                // Neither the drain nor a receive that timed out leaves a read behind to take the next reply.
+                comm = new RFIDReaderComm("127.0.0.1", (ushort)standIn.Port) { ClearStreamTimeout = 300, ReceiveTimeout = 1000 };
+                byte[] reply = new byte[1000];
+                Func<string> type = () => Encoding.UTF8.GetString(reply, 0, comm.SendMessage(ref reply, reply.Length, ReaderSubsystem.RFID_Controller, 0xA4));
+                Assert.Equal("RFID Reader S33111", type());
+                comm.ClearBufferedInput();
+                Assert.Equal("RFID Reader S33111", type());
+                Assert.Throws<TimeoutException>(() => comm.DoReceive(ref reply, reply.Length, ReaderSubsystem.RFID_Module, 0x82));
+                Assert.True(comm.clearedToSend);
+                Assert.Equal("RFID Reader S33111", type());
             }
             finally
             {

@@ -51,6 +51,15 @@ namespace RFID.Tests
                 }
                 WaitFor(() => events.Count >= 4);
                 Assert.Equal(new[] { "open 127.0.0.1", "127.0.0.1 Antenna 1 connected\n", "127.0.0.1 GPI 2 high\n", "closed 127.0.0.1" }, events);
+
+                // StopListening closes every open connection, not only the newest.
+                using (TcpClient first = new TcpClient("127.0.0.1", port))
+                using (TcpClient second = new TcpClient("127.0.0.1", port))
+                {
+                    WaitFor(() => events.Count(e => e.StartsWith("open")) == 3);
+                    listener.StopListening();
+                    WaitFor(() => events.Count(e => e.StartsWith("closed")) == 3);
+                }
             }
             finally
             {

@@ -157,6 +157,11 @@ namespace RFID.Tests
             Assert.Equal(RFIDStatus.OK, reader.SetGen2Params(raw));
             reader.GetGen2Params(out back);
             Assert.Equal(7, back.StartQ);
+
+            // A block that does not read back as 8 bytes is not replaced by a zeroed one.
+            reader.SetGen2Params(new byte[] { 0x12, 0x34 });
+            Assert.Equal(RFIDStatus.FAILED, reader.SetSessionParameter(1));
+            Assert.Equal(RFIDStatus.FAILED, reader.GetGen2Params(ref raw));
         }
 
         [Fact]

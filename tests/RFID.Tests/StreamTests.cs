@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
+using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using RFID.Reader;
 using ReaderStandIn;
@@ -20,12 +22,17 @@ namespace RFID.Tests
         }
 
         /// <summary>
-        /// The continuous-read worker never ends; started under xunit's test context it would
-        /// count as an async operation that the test run waits for, so it starts without one.
+        /// The continuous-read worker runs until Shutdown; started under xunit's test context it
+        /// would count as an async operation that the test waits for, so it starts without one.
         /// </summary>
         private static void WithoutTestContext()
         {
             SynchronizationContext.SetSynchronizationContext(null);
+        }
+
+        private static bool WorkerRuns(RFIDReader reader)
+        {
+            return ((BackgroundWorker)typeof(RFIDReader).GetField("continuousReadWorker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(reader)).IsBusy;
         }
 
         private static string Describe(SimulatedTag tag)
@@ -56,6 +63,21 @@ namespace RFID.Tests
             string type;
             Assert.Equal(RFIDStatus.OK, streamer.GetReaderType(out type));
             Assert.Equal("RFID Reader S33111", type);
+
+            // Switching to the sensor callback mid-session keeps the worker for the next session,
+            // and Shutdown ends the worker while it waits between sessions.
+            ConcurrentQueue<SensorInfo> items = new ConcurrentQueue<SensorInfo>();
+            int count = tags.Count;
+            streamer.StartContinuousRead();
+            WaitFor(() => tags.Count > count + 1);
+            streamer.SetSensorReadCallback((info, r, obj) => items.Enqueue(info));
+            streamer.StopContinuousRead();
+            streamer.StartContinuousRead();
+            WaitFor(() => items.OfType<TagReadInfo>().Any());
+            streamer.StopContinuousRead();
+            WaitFor(() => items.Any(i => i.status == RFIDStatus.DONE));
+            streamer.Shutdown();
+            WaitFor(() => !WorkerRuns(streamer));
         }
 
         [Fact]
@@ -79,6 +101,13 @@ namespace RFID.Tests
             // The stand-in's stamps are whole milliseconds of UTC; a local receive time is not.
             Assert.All(read, t => Assert.InRange(t.timeStamp, before, after));
             Assert.All(read, t => Assert.Equal(0, t.timeStamp.Ticks % TimeSpan.TicksPerMillisecond));
+
+            // A dropped link gives FAILED records, not empty OK ones.
+            reader.StartContinuousRead();
+            WaitFor(() => tags.Count(t => t.status == RFIDStatus.OK) > read.Length);
+            standIn.Stop();
+            WaitFor(() => tags.Any(t => t.status == RFIDStatus.FAILED));
+            Assert.DoesNotContain(tags, t => t.status == RFIDStatus.OK && t.EPC == "");
         }
 
         [Fact]
@@ -108,6 +137,14 @@ namespace RFID.Tests
             Assert.Equal(-0.25M, imu.gyroscopeY);
             Assert.Equal(40.25M, imu.magnetometerZ);
             Assert.Equal(27.5, imu.thermometer);
+
+            // A dropped link gives FAILED items, not OK ones.
+            int before = items.Count;
+            streamer.StartContinuousRead();
+            WaitFor(() => items.Count > before + 2);
+            standIn.Stop();
+            WaitFor(() => items.Skip(before).Any(i => i.status == RFIDStatus.FAILED));
+            Assert.DoesNotContain(items.Skip(before), i => i is ErrorInfo && i.status == RFIDStatus.OK);
         }
 
         [Fact]
