@@ -1021,9 +1021,9 @@ using RFID.ReaderComm;
                 return RFIDStatus.FAILED;
             }
 
-            int byteCount = System.Text.Encoding.UTF8.GetByteCount( readerName );
-            byte[] url = new byte[ byteCount ];
             byte[] strBytes = System.Text.Encoding.UTF8.GetBytes( readerName );
+            int byteCount = strBytes.Length;
+            byte[] url = new byte[ byteCount ];
             for (int ii = 0; ii < byteCount; ii++) url[ii] = strBytes[ii];
             bool fAttempt2 = false;
             try {
@@ -1248,11 +1248,11 @@ using RFID.ReaderComm;
         /// The request is the enabled flag followed by the server name's UTF-8 bytes.
         /// </summary>
         public RFIDStatus SetSntpConfig( bool Enabled, string SntpServerName ) {
-            int dataLength = System.Text.Encoding.UTF8.GetByteCount( SntpServerName ) + 1;
+            byte[] url = System.Text.Encoding.UTF8.GetBytes( SntpServerName );
+            int dataLength = url.Length + 1;
             byte[] data = new byte[ dataLength ];
             data[0] = (byte) (Enabled ? 1 : 0);
             if (SntpServerName.Length > 0) {
-                byte[] url = System.Text.Encoding.UTF8.GetBytes( SntpServerName );
                 Array.Copy( url, 0, data, 1, url.Length );
             }
 
@@ -2740,9 +2740,9 @@ using RFID.ReaderComm;
         /// The program text is sent with a terminating zero byte.
         /// </summary>
         public RFIDStatus SetAutoSensProgram( string macroProgram ) {
-            int dataBytes = System.Text.Encoding.UTF8.GetByteCount( macroProgram ) + 1;
-            byte[] data = new byte[ dataBytes ];
             byte[] url = System.Text.Encoding.UTF8.GetBytes( macroProgram );
+            int dataBytes = url.Length + 1;
+            byte[] data = new byte[ dataBytes ];
             Array.Copy( url, data, url.Length );
             data[dataBytes - 1] = 0x00;
 
@@ -2772,9 +2772,9 @@ using RFID.ReaderComm;
         /// Request layout: the connection number, the text, and a zero terminator.
         /// </summary>
         public RFIDStatus SetConnectionInfo( byte connectionNumber, string connectionString ) {
-            byte[] data = new byte[ System.Text.Encoding.UTF8.GetByteCount( connectionString ) + 2 ];
-            data[0] = connectionNumber;
             byte[] connectionStringArray = System.Text.Encoding.UTF8.GetBytes( connectionString );
+            byte[] data = new byte[ connectionStringArray.Length + 2 ];
+            data[0] = connectionNumber;
             Array.Copy( connectionStringArray, 0, data, 1, connectionStringArray.Length );
             data[data.Length - 1] = 0x00;
 
