@@ -77,7 +77,7 @@ namespace RFID.Notifications
 
 		public ElreNexAutoSensConnectionEventArgs(string ipAddress, byte[] message) : base(ipAddress, message)
 		{
-			connectionEventType = 1;
+			connectionEventType = AUTOSENS_CONNECTION_UNAVAILABLE;
 			missedConnectionCount = 0;
 		}
 	}

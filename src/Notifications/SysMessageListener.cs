@@ -92,9 +92,9 @@ namespace RFID.Notifications
 						case 0x10: { RaiseGPIChangedNotice(clientIpAddress, dataBytes); break; }
 						case 0x20: { RaiseCurrentTemperatureNotice(clientIpAddress, dataBytes); break; }
 						case 0x30: { RaiseAntennaConnectionChangedNotice(clientIpAddress, dataBytes); break; }
-						case 0xA0: { RaiseOverTempertureAlert(clientIpAddress, 0, dataBytes); break; }
-						case 0xA1: { RaiseOverTempertureAlert(clientIpAddress, 1, dataBytes); break; }
-						case 0xA2: { RaiseOverTempertureAlert(clientIpAddress, 2, dataBytes); break; }
+						case 0xA0: { RaiseOverTempertureAlert(clientIpAddress, ElreNexTemperatureEventArgs.OVERTEMP_WARNING, dataBytes); break; }
+						case 0xA1: { RaiseOverTempertureAlert(clientIpAddress, ElreNexTemperatureEventArgs.OVERTEMP_ALARM, dataBytes); break; }
+						case 0xA2: { RaiseOverTempertureAlert(clientIpAddress, ElreNexTemperatureEventArgs.HIT_UPPER_TEMP_LIMIT, dataBytes); break; }
 						case 0xA3: { RaiseAutoSensConnectionEvent(clientIpAddress, dataBytes); break; }
 						case 0xA8: { RaiseAutoResumeEventNotice(clientIpAddress, dataBytes); break; }
 						default: { RaiseOtherNotice(clientIpAddress, dataBytes); break; }

@@ -33,7 +33,7 @@ namespace RFID.Reader
 		{
 			QueryTarget = 0;
 			QuerySession = 1;
-			QAlgorithm = 1;
+			QAlgorithm = QDynamic;
 			StartQ = 3;
 			MinQ = 0;
 			MaxQ = 15;

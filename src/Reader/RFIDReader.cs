@@ -1692,7 +1692,7 @@ using RFID.ReaderComm;
             // stream ends.
             savedReceiveTimeout = client.ReceiveTimeout;
             if (keepaliveInterval == 0) {
-                client.ReceiveTimeout = -1;
+                client.ReceiveTimeout = RFIDReaderComm.INFINITE_TIMEOUT;
             } else {
                 client.ReceiveTimeout = keepaliveInterval + 5000;
             }
@@ -1721,7 +1721,7 @@ using RFID.ReaderComm;
             data[dataCount++] = (byte) (dataWordLength & 0xFF);
 
             savedReceiveTimeout = client.ReceiveTimeout;
-            client.ReceiveTimeout = -1;
+            client.ReceiveTimeout = RFIDReaderComm.INFINITE_TIMEOUT;
 
             client.SendMessageNoReply( ReaderSubsystem.RFID_Module, (byte) ModuleCommands.READ_ACCESS_DATA_STREAM, data, dataLength );
             return RFIDStatus.OK;
@@ -1869,7 +1869,7 @@ using RFID.ReaderComm;
             RFIDStatus result = RFIDStatus.OK;
 
             try {
-                int responseBufferLength = client.DoReceive( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Module, (byte) ModuleCommands.CONTINUOUS_TAG_READ, 0x8C );
+                int responseBufferLength = client.DoReceive( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Module, (byte) ModuleCommands.CONTINUOUS_TAG_READ, (byte) ModuleCommands.STOP_CONTINUOUS_READ );
                 if (responseBufferLength == 0) {
                     readInfo.EPC = "No Data";
                     return RFIDStatus.FAILED;
@@ -1949,7 +1949,7 @@ using RFID.ReaderComm;
             sensorInfo = null;
 
             try {
-                int responseLength = client.DoReceive( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Module, (byte) ModuleCommands.CONTINUOUS_TAG_READ, 0x8C );
+                int responseLength = client.DoReceive( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Module, (byte) ModuleCommands.CONTINUOUS_TAG_READ, (byte) ModuleCommands.STOP_CONTINUOUS_READ );
                 if (responseLength == 0) {
                     sensorInfo = new ErrorInfo( "No Data" );
                     return RFIDStatus.FAILED;
@@ -2341,7 +2341,7 @@ using RFID.ReaderComm;
             if (savedReceiveTimeout != 0) {
                 client.ReceiveTimeout = savedReceiveTimeout;
             } else {
-                client.ReceiveTimeout = 15000;
+                client.ReceiveTimeout = RFIDReaderComm.DEFAULT_RECEIVE_TIMEOUT;
             }
             savedReceiveTimeout = 0;
             return RFIDStatus.OK;

@@ -474,7 +474,7 @@ namespace RFID.ReaderComm
 			{
 				throw new ReaderCommForciblyReset(state.exceptionMessage) ;
 			}
-			else if (state.exception != 0)
+			else if (state.exception != ReaderCommExceptionCodes.OK)
 			{
                 throw new Exception(context + "(4s): " + state.exceptionMessage);
 			}	
@@ -572,7 +572,7 @@ namespace RFID.ReaderComm
 				throw new TimeoutException( RFID.Properties.Resources.MsgReceiveTimeout );	
 			}
 
-			if (state.exception != 0)
+			if (state.exception != ReaderCommExceptionCodes.OK)
 			{
                 if (state.exception == ReaderCommExceptionCodes.ReceiveCallbackException)
                 {
@@ -659,7 +659,7 @@ namespace RFID.ReaderComm
 				throw new TimeoutException(System.Reflection.MethodBase.GetCurrentMethod().Name + " (2): " + RFID.Properties.Resources.MsgReceiveTimeout );	
 			}
 
-			if (state.exception != 0)
+			if (state.exception != ReaderCommExceptionCodes.OK)
 			{
                 switch (state.exception)
                 {
@@ -725,7 +725,7 @@ namespace RFID.ReaderComm
         {
             RFIDCommStream workStream = state.workStream;
             // First Header
-            workStream.BeginRead(state.buffer, 0, 4, new AsyncCallback(HeaderCallback), state);
+            workStream.BeginRead(state.buffer, 0, StateObject.HeaderSize, new AsyncCallback(HeaderCallback), state);
         }
 
         private void HeaderCallback(IAsyncResult ar) 
@@ -737,7 +737,7 @@ namespace RFID.ReaderComm
                 state.headerBytesRead += workStream.EndRead(ar);
 
                 // Do full header buffer
-                if (state.headerBytesRead == 4)
+                if (state.headerBytesRead == StateObject.HeaderSize)
                 {
                     if (state.module == ReaderSubsystem.RFID_Module)
                     {
@@ -774,12 +774,12 @@ namespace RFID.ReaderComm
                     }
                     // get the size
                     state.messageSize = state.buffer[2] * 256 + state.buffer[3];
-                    workStream.BeginRead(state.buffer, 4, state.messageSize - 4, new AsyncCallback(ReceiveCallback), state);
+                    workStream.BeginRead(state.buffer, StateObject.HeaderSize, state.messageSize - StateObject.HeaderSize, new AsyncCallback(ReceiveCallback), state);
                 }
                 // we got a partial header buffer, so keep trying for more bytes
-                else if (state.headerBytesRead > 0 && state.headerBytesRead < 4)
+                else if (state.headerBytesRead > 0 && state.headerBytesRead < StateObject.HeaderSize)
                 {
-                    int numBytes = 4 - state.headerBytesRead;
+                    int numBytes = StateObject.HeaderSize - state.headerBytesRead;
                     workStream.BeginRead(state.buffer, state.headerBytesRead, numBytes, new AsyncCallback(HeaderCallback), state);
                 }
                 // something weird happened, report an invalid header
@@ -992,7 +992,7 @@ namespace RFID.ReaderComm
                 throw new TimeoutException(System.Reflection.MethodBase.GetCurrentMethod().Name + " (2): " + RFID.Properties.Resources.MsgReceiveTimeout);
             }
 
-            if (state.exception != 0)
+            if (state.exception != ReaderCommExceptionCodes.OK)
             {
                 switch (state.exception)
                 {
