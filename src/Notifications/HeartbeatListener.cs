@@ -37,8 +37,7 @@ namespace RFID.Notifications
 			IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, mHeartbeatPort);
 			Socket listenerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-			IPEndPoint senderRemoteEP = new IPEndPoint(IPAddress.Any, 0);
-			EndPoint tempRemoteEP = (EndPoint)senderRemoteEP;
+			EndPoint senderRemoteEP = new IPEndPoint(IPAddress.Any, 0);
 
 			// ReuseAddress plus non-exclusive use let other sockets bind the same port, so several
 			// listeners on one host can all see the broadcasts.
@@ -57,7 +56,7 @@ namespace RFID.Notifications
 					// ReceiveMessageFrom blocks, so Stop only takes effect once the next datagram
 					// arrives. Datagrams longer than 2048 bytes throw, and the error is written to
 					// the console.
-					int bytesRead = listenerSocket.ReceiveMessageFrom(dataBytes, 0, 2048, ref socketFlags, ref tempRemoteEP, out packetInformation);
+					int bytesRead = listenerSocket.ReceiveMessageFrom(dataBytes, 0, 2048, ref socketFlags, ref senderRemoteEP, out packetInformation);
 					if (bytesRead > 0)
 						RaiseNewHeartbeat(new HeartbeatProperties(dataBytes));
 				}//try

@@ -57,9 +57,7 @@ namespace RFID.Notifications
 			listenerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
 			/* The empty sender thingy that will get rewritten when real data comes in */
-			IPEndPoint senderRemoteEP = new IPEndPoint(IPAddress.Any, 0);
-			EndPoint tempRemoteEP = (EndPoint)senderRemoteEP;
-			this.senderRemoteEP = tempRemoteEP;
+			senderRemoteEP = new IPEndPoint(IPAddress.Any, 0);
 
 			listenerSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			listenerSocket.ExclusiveAddressUse = false;

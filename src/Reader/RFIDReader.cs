@@ -1021,19 +1021,16 @@ using RFID.ReaderComm;
                 return RFIDStatus.FAILED;
             }
 
-            byte[] strBytes = System.Text.Encoding.UTF8.GetBytes( readerName );
-            int byteCount = strBytes.Length;
-            byte[] url = new byte[ byteCount ];
-            for (int ii = 0; ii < byteCount; ii++) url[ii] = strBytes[ii];
+            byte[] nameBytes = System.Text.Encoding.UTF8.GetBytes( readerName );
             bool fAttempt2 = false;
             try {
-                client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.SET_READER_NAME, url, byteCount );
+                client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.SET_READER_NAME, nameBytes, nameBytes.Length );
             } catch (RFID.ReaderComm.BadCommandException) {
                 fAttempt2 = true;
             }
 
             if (fAttempt2) {
-                client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.depSET_READER_NAME, url, byteCount );
+                client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.depSET_READER_NAME, nameBytes, nameBytes.Length );
             }
             return (responseBuffer[0] == 1) ? RFIDStatus.OK : RFIDStatus.FAILED;
         }
@@ -1992,7 +1989,7 @@ using RFID.ReaderComm;
                     case SensorInfo.SENSOR_TYPE_GPS:
                         result = DecodeGPSInfo( out sensorInfo, responseBuffer, responseLength, numExtendedBytes );
                         break;
-                    case (SensorInfo.SENSOR_TYPE_IMU):
+                    case SensorInfo.SENSOR_TYPE_IMU:
                         result = DecodeIMUInfo( out sensorInfo, responseBuffer, responseLength, numExtendedBytes );
                         break;
                     // 0x7F in the type position is a keepalive. It is returned as a status rather
@@ -2062,8 +2059,7 @@ using RFID.ReaderComm;
                 tagReadInfo.EPC = BitConverter.ToString( responseBuffer, 2 + XPC1BytesExtra, responseLength - (numExtendedBytes + 5 + XPC1BytesExtra) );
             }
 
-            int rssi = -9000;
-            rssi = ToSignedInt( responseBuffer[responseLength - (numExtendedBytes + 3)], responseBuffer[responseLength - (numExtendedBytes + 2)] );
+            int rssi = ToSignedInt( responseBuffer[responseLength - (numExtendedBytes + 3)], responseBuffer[responseLength - (numExtendedBytes + 2)] );
             tagReadInfo.RSSI = rssi/10.0;
             tagReadInfo.antennaNumber = responseBuffer[responseLength - (numExtendedBytes + 1)];
 
@@ -2109,8 +2105,7 @@ using RFID.ReaderComm;
             readInfo = new TagReadInfo();
             readInfo.PC = (ushort) ((responseBuffer[0] << 8) + responseBuffer[1]);
             readInfo.EPC = BitConverter.ToString( responseBuffer, 2, responseLength - (numExtendedBytes + 5) );
-            int rssi = -9000;
-            rssi = ToSignedInt( responseBuffer[responseLength - (numExtendedBytes + 3)], responseBuffer[responseLength - (numExtendedBytes + 2)] );
+            int rssi = ToSignedInt( responseBuffer[responseLength - (numExtendedBytes + 3)], responseBuffer[responseLength - (numExtendedBytes + 2)] );
             readInfo.RSSI = rssi/10.0;
             readInfo.antennaNumber = responseBuffer[responseLength - (numExtendedBytes + 1)];
 

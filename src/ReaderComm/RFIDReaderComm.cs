@@ -497,7 +497,6 @@ namespace RFID.ReaderComm
 			try
 			{
 				// Complete sending the data to the remote device.
-				state = (StateObject) ar.AsyncState;
 				RFIDCommStream workStream = state.workStream;
 				workStream.EndWrite(ar);
 				sendDone.Set();
@@ -874,7 +873,7 @@ namespace RFID.ReaderComm
 							    state.exception = ReaderCommExceptionCodes.ReceivedErrorResponse;
 							    state.exceptionMessage = RFID.Properties.Resources.MsgErrorResponse +
 									    BitConverter.ToString(state.buffer, 0, state.buffer[3]);
-                                state.exceptionData = BitConverter.ToString(state.buffer, 0, state.buffer[3]); ;
+                                state.exceptionData = BitConverter.ToString(state.buffer, 0, state.buffer[3]);
 						    }
 						    // if we got the wrong response code
 						    else if ( ( state.buffer[4] != state.commandId1 + 1 ) &&
@@ -953,7 +952,7 @@ namespace RFID.ReaderComm
 			}
 			catch (Exception excp)
 			{
-				state.exception = ReaderCommExceptionCodes.ReceiveCallbackException; ;
+				state.exception = ReaderCommExceptionCodes.ReceiveCallbackException;
 				state.exceptionMessage = excp.ToString();
 				receiveDone.Set();
 			}
@@ -1057,7 +1056,7 @@ namespace RFID.ReaderComm
             }
             catch (Exception excp)
             {
-                state.exception = ReaderCommExceptionCodes.ReceiveCallbackException; ;
+                state.exception = ReaderCommExceptionCodes.ReceiveCallbackException;
                 state.exceptionMessage = excp.ToString();
                 receiveDone.Set();
             }
@@ -1082,7 +1081,6 @@ namespace RFID.ReaderComm
 		public void ClearBufferedInput()
 		{
 			StateObject state = new StateObject( clientStream, 0, ReaderSubsystem.RFID_Controller);
-			state.workStream = clientStream;
 
 			// Receive the response
 			// Begin receiving the data from the remote device.
@@ -1124,7 +1122,7 @@ namespace RFID.ReaderComm
 			}
 			catch (Exception excp)
 			{
-				state.exception = ReaderCommExceptionCodes.ReceiveCallbackException ; ;
+				state.exception = ReaderCommExceptionCodes.ReceiveCallbackException;
 				state.exceptionMessage = excp.ToString();
 				clearDone.Set();
 			}
