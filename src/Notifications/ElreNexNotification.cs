@@ -52,18 +52,18 @@ namespace RFID.Notifications
 			//Listen forever
 			while (Listening)
 			{
-				ArrayList dummyList = new ArrayList();
-				dummyList.Add(server.Server);
+				ArrayList socketList = new ArrayList();
+				socketList.Add(server.Server);
 
 				//Set SocketList.Count to 0 if a new connection request is not waiting
 				//Select() times out after 100 microseconds to avoid exhuasting CPU
 				// Select throws once StopListening has closed the socket, which ends the loop.
-				try { Socket.Select(dummyList, null, null, 100); }
+				try { Socket.Select(socketList, null, null, 100); }
 				catch (ObjectDisposedException) { break; }
 
 				// The flag is checked again because StopListening may have closed the socket while
 				// Select was waiting.
-				if (Listening && dummyList.Contains(server.Server))
+				if (Listening && socketList.Contains(server.Server))
 				{
 					mh = new MessageHandler(server.AcceptTcpClient(), this);
 					handlers.Add(mh);

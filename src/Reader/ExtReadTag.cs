@@ -40,7 +40,7 @@ namespace RFID.Reader
         /// <summary>
         /// Zeroes Frequency and Phase, then resets the base fields through base.Clear().
         /// </summary>
-        public void Clear()
+        public new void Clear()
         {
             this.Frequency = 0;
             this.Phase = 0;

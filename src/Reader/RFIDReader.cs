@@ -1002,13 +1002,13 @@ using RFID.ReaderComm;
         /// bytes are trailing padding.
         /// </summary>
         public RFIDStatus GetSerialNumber( ref string SerialNumber ) {
-            int resonseLength = client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.GET_SERIAL_NUMBER );
+            int responseLength = client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.GET_SERIAL_NUMBER );
             int nullCount = 0;
-            for (int ii = 0; ii < resonseLength; ii++) {
+            for (int ii = 0; ii < responseLength; ii++) {
                 if (responseBuffer[ii] == 0)
                     nullCount++;
             }
-            SerialNumber = Encoding.UTF8.GetString( responseBuffer, 0, resonseLength - nullCount );
+            SerialNumber = Encoding.UTF8.GetString( responseBuffer, 0, responseLength - nullCount );
             return RFIDStatus.OK;
         }
 
@@ -1048,8 +1048,8 @@ using RFID.ReaderComm;
         }
 
         public RFIDStatus SetReaderDateAndTime( string readerDateAndTime ) {
-            byte[] url = System.Text.Encoding.UTF8.GetBytes( readerDateAndTime );
-            int responseBufferLength = client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.SET_READER_DATE_AND_TIME, url, url.Length );
+            byte[] dateBytes = System.Text.Encoding.UTF8.GetBytes( readerDateAndTime );
+            int responseBufferLength = client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.SET_READER_DATE_AND_TIME, dateBytes, dateBytes.Length );
             return ((responseBufferLength == 1) && (responseBuffer[0] == 1)) ? RFIDStatus.OK : RFIDStatus.FAILED;
         }
 
@@ -2273,8 +2273,8 @@ using RFID.ReaderComm;
 
                 readInfo.EPC = BitConverter.ToString( responseBuffer, 6, lengthOfEpcInBytes );
 
-                UInt16 pcxField = (UInt16) ((responseBuffer[lengthOfEpcInBytes + 6] << 8) + responseBuffer[lengthOfEpcInBytes + 7]);
-                readInfo.TagField = BitConverter.ToString( responseBuffer, lengthOfEpcInBytes + 8, pcxField );
+                UInt16 tagFieldLength = (UInt16) ((responseBuffer[lengthOfEpcInBytes + 6] << 8) + responseBuffer[lengthOfEpcInBytes + 7]);
+                readInfo.TagField = BitConverter.ToString( responseBuffer, lengthOfEpcInBytes + 8, tagFieldLength );
             }
             return RFIDStatus.OK;
         }
@@ -2735,10 +2735,10 @@ using RFID.ReaderComm;
         /// The program text is sent with a terminating zero byte.
         /// </summary>
         public RFIDStatus SetAutoSensProgram( string macroProgram ) {
-            byte[] url = System.Text.Encoding.UTF8.GetBytes( macroProgram );
-            int dataBytes = url.Length + 1;
+            byte[] programBytes = System.Text.Encoding.UTF8.GetBytes( macroProgram );
+            int dataBytes = programBytes.Length + 1;
             byte[] data = new byte[ dataBytes ];
-            Array.Copy( url, data, url.Length );
+            Array.Copy( programBytes, data, programBytes.Length );
             data[dataBytes - 1] = 0x00;
 
             client.SendMessage( ref responseBuffer, maxResponseSize, ReaderSubsystem.RFID_Controller, (byte) SensorCommands.SET_AUTOSENS_MACRO_PROGRAM, data, dataBytes );
@@ -2879,7 +2879,7 @@ using RFID.ReaderComm;
             try {
                 int utcFlag = 1;
                 int gpsTimeIndex = 3;
-                int imuStatusOffset = 1;
+                int statusOffset = 1;
 
                 // if valid response is of type "v" or "V"
                 if (responseBuffer[responseBufferLength - 5] == 0x76 ||
@@ -2888,7 +2888,7 @@ using RFID.ReaderComm;
                     gpsTimeIndex = 8;
                 }
 
-                string strGpsData = System.Text.Encoding.UTF8.GetString( responseBuffer, imuStatusOffset, responseBufferLength - imuStatusOffset - 3 );
+                string strGpsData = System.Text.Encoding.UTF8.GetString( responseBuffer, statusOffset, responseBufferLength - statusOffset - 3 );
                 strGpsData = strGpsData.Trim();
 
                 string[] ary = strGpsData.Split( ',' );

@@ -48,7 +48,7 @@ namespace RFID.ReaderComm
         public int receivedDataLength;
         public bool clearedToSend { get; set; }
 
-		#region Dipose()
+		#region Dispose()
         private bool disposed = false;
         // Not owned: on Unix 0 is a real descriptor (stdin, or whatever socket reuses it), which
         // Dispose would otherwise close.
@@ -90,7 +90,7 @@ namespace RFID.ReaderComm
             Dispose(false);
         }
 
-		#endregion Dipose()
+		#endregion Dispose()
 		
 		private int port = -1;
 		public string HostName = "";
